@@ -16,6 +16,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Akka.Event;
+using Akka.Util.Internal;
 
 namespace Akka.IO;
 
@@ -1070,7 +1071,7 @@ public sealed class TlsCertificateSource
     {
         try
         {
-            var name = ReadSingleCommonName(certificate.SubjectName);
+            var name = DerEncoding.ReadSingleCommonName(certificate.SubjectName.RawData);
             return name != null && string.Equals(name, commonName, StringComparison.OrdinalIgnoreCase);
         }
         catch(Exception ex) when(!IsFatal(ex))

@@ -57,11 +57,7 @@ sealed class TempFolder : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("core-tests-").FullName;
 
-    public string Write(string name, byte[] bytes)
-    {
-        File.WriteAllBytes(System.IO.Path.Combine(Path, name), bytes);
-        return name;
-    }
+    public void Write(string name, byte[] bytes) => File.WriteAllBytes(System.IO.Path.Combine(Path, name), bytes);
 
     public void Write(string name, string text) => File.WriteAllText(System.IO.Path.Combine(Path, name), text);
 

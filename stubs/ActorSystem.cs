@@ -2,7 +2,7 @@
  * STAND-IN for the actor runtime, which this library is a part of and which is not rebuilt here.
  * It holds a system's name and a log that writes each entry as one line to standard out, with its
  * text made by the Formatter of a LoggerSetup given at Create (string.Format when there is none).
- * It starts no actors: the logger Props of the LoggerSetup are kept, not started.
+ * It starts no actors: the logger Props of the LoggerSetup are not started.
  */
 using System;
 using System.Linq;
@@ -18,7 +18,6 @@ namespace Akka.Actor
         private ActorSystem(string name, LoggerSetup loggerSetup)
         {
             Name = name;
-            LoggerSetup = loggerSetup;
             Log = new StandardOutLog(loggerSetup?.Formatter);
         }
 
@@ -31,11 +30,6 @@ namespace Akka.Actor
         public string Name { get; }
 
         public ILoggingAdapter Log { get; }
-
-        /// <summary>
-        /// The setup whose loggers the runtime would start; they are kept here, not started.
-        /// </summary>
-        internal LoggerSetup LoggerSetup { get; }
 
         private sealed class StandardOutLog : ILoggingAdapter
         {

@@ -286,14 +286,14 @@ public sealed class TlsCertificateSource
         if(fault is null)
         {
             var picked = new Outcome(candidate!, null, null, null, Array.Empty<(string, string)>()) { Call = calls };
-            var until = Volatile.Read(ref anchor);
+            var current = Volatile.Read(ref anchor);
             var stored = false;
             // Only the newest call's pick is kept: a call that finishes after a later one leaves it be.
-            while(!stored && (until is null || until.Call < calls))
+            while(!stored && (current is null || current.Call < calls))
             {
-                stored = Interlocked.CompareExchange(ref anchor, picked, until) == until;
+                stored = Interlocked.CompareExchange(ref anchor, picked, current) == current;
                 if(!stored)
-                    until = Volatile.Read(ref anchor);
+                    current = Volatile.Read(ref anchor);
             }
             // When a later call has already stored its pick, this certificate is still returned
             // but not announced, so the log always names the newest call's pick.
